@@ -17,6 +17,11 @@ public class App : Application
 {
     public App()
     {
+        // The colours ConnectPage.xaml names.
+        Resources.Add("White", Colors.White);
+        Resources.Add("Black", Colors.Black);
+        Resources.Add("OffBlack", Color.FromArgb("#1F1F1F"));
+        Resources.Add("SecondaryDarkText", Color.FromArgb("#9880E5"));
         // ØµÙØ­Ù‡ Ø§ØµÙ„ÛŒ Ø§ÙˆÙ„ÛŒÙ‡ Ø§Ù¾ Ø´Ù…Ø§
         MainPage = new NavigationPage(new WelcomePage());
     }

@@ -98,7 +98,7 @@ namespace BrivoZo
             double startY = CalculateItemYPosition(selectedIndex)-scroll_y;
             // 2. نقطه پایان (جعبه متن)
 
-            var bounds = textBox.GetAbsoluteBounds();
+            var bounds = textBox.GetAbsolutePosition();
 
 
             double endX = bounds.X;

@@ -22,7 +22,7 @@ namespace BrivoZo
         private const string LINES_SEPARATOR_AT_WEB_SERVICE = "|||";
 
         // Web Service URL (ASMX service)
-        private readonly string _serviceUrl = "https://service.example/WebService/TheBrivoZoWebService.asmx";
+        private readonly string _serviceUrl = Microsoft.Maui.Storage.Preferences.Get("ServiceUrl", "https://service.example/WebService/TheBrivoZoWebService.asmx");
         private readonly string _namespace = "http://service.example/";
         
         public BrivoZoWebServiceClient()

@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Views;
 using System.Collections;
 using System.Diagnostics;
 using System.Text;
@@ -7,10 +6,7 @@ using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Reflection.Metadata;
-using CommunityToolkit.Maui.Core;
-using CommunityToolkit.Maui.Core.Extensions;
 using static BrivoZo.BrivoZoWebServiceClient;
-using CommunityToolkit.Maui.Extensions;
 using Microsoft.Maui.Graphics;
 using Colors = Microsoft.Maui.Graphics.Colors;
 using System.Threading;
@@ -191,11 +187,11 @@ public partial class ConnectPage : ContentPage
 
     async void OnSwipedLeft(object sender, SwipedEventArgs e)
     {
-        await Shell.Current.GoToAsync("rt_SettingsPage", false);
+        await Shell.Current.GoToAsync("//rt_SettingsPage", false);
     }
     async void OnSwipedRight(object sender, SwipedEventArgs e)
     {
-        await Shell.Current.GoToAsync("rt_MainPage", false);
+        await Shell.Current.GoToAsync("//rt_MainPage", false);
     }
 
     private void HamburgerButton_Clicked(object? sender, EventArgs e)
@@ -581,6 +577,7 @@ public partial class ConnectPage : ContentPage
                         {
                             payload_with_memo = sResult.Substring(index_separator + " | ".Length);
                             sResult = sResult.Substring(0, index_separator);
+                            LastServiceMemo = payload_with_memo.Split('|')[0].Trim();
                         }
 
                         string minimal_version;

@@ -24,8 +24,8 @@ public partial class FileTransferPage : ContentPage
         // The folder listing is reloaded every time the page appears, so it reflects changes made
         // while the page was hidden.
         var publicStorage = fileSystemService.GetCurrentPathContents();
-        var dirs = publicStorage.dirs;
-        var files = publicStorage.files;
+        var dirs = publicStorage.Directories;
+        var files = publicStorage.Files;
 
         LocalPathLabel.Text = fileSystemService.CurrentPath;
 

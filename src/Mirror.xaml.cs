@@ -1,4 +1,4 @@
-using BrivoZo_Utils;
+using static BrivoZo.BrivoZo_Utils;
 
 namespace BrivoZo;
 
@@ -34,6 +34,7 @@ public partial class Mirror : ContentPage
         InitializeComponent();
 
         RemoteID = _remote_id;
+        KeyboardView.SetRemoteID(RemoteID);
         NavigationPage.SetHasNavigationBar(this, false);
 
         // The size is tracked so pan boundaries can use the real rendered WebView size.
@@ -52,6 +53,7 @@ public partial class Mirror : ContentPage
 		base.OnDisappearing();
 
         StopPeriodicUpdates();
+        KeyboardView.EnsureModifierKeysAreReleased();
 
         // Now let's tell the server we wanna stop sharing
 

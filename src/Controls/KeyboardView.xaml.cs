@@ -1,4 +1,3 @@
-using BrivoZo.Core;
 using Microsoft.Maui.Controls;
 
 namespace BrivoZo.Controls;

@@ -1,10 +1,8 @@
 using Android.App;
 using Android.Content;
 using Android.OS;
-using Android.Util;
 using AndroidX.Core.App;
 using BrivoZo.Platforms.Android;
-using static Android.Icu.Text.ListFormatter;
 
 
 namespace BrivoZo.Platforms.Android

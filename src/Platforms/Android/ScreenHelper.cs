@@ -1,19 +1,10 @@
 using Android.App;
+using Application = Android.App.Application;
 using Android.Content;
-using Android.Views;
 using Android.Hardware.Display;
-using Android.Media.Projection;
 using Android.Util;
 using Microsoft.Maui.Graphics;
-using Java.Interop;
-using Java.Lang;
-using Android.Hardware;
-using Android.Media;
-using Android.Opengl;
 using BrivoZo.Platforms.Android;
-using Java.Nio;
-using Android.Graphics.Drawables;
-using static Android.Icu.Text.ListFormatter;
 
 namespace BrivoZo.Platforms.Android
 {

@@ -1,0 +1,10 @@
+namespace BrivoZo;
+
+public partial class SettingsPage : ContentPage
+{
+    public SettingsPage()
+    {
+        InitializeComponent();
+        BindingContext = new SettingsViewModel();
+    }
+}
