@@ -7,4 +7,9 @@ public partial class SettingsPage : ContentPage
         InitializeComponent();
         BindingContext = new SettingsViewModel();
     }
+
+    async void OnSwipedRight(object sender, SwipedEventArgs e)
+    {
+        await Shell.Current.GoToAsync("//rt_MainPage", false);
+    }
 }
