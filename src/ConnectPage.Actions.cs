@@ -73,8 +73,13 @@ public partial class ConnectPage
 
         await web_service_client.SendTheConnectionRequest(remote_id, request_type);
 
+        // The result is set before the waiting page pops itself, so the next page is pushed only
+        // once it has gone.
         var waiting = new WaitForAcceptance(remote_id, BrivoZoSettings.GetNameById(remote_id));
+        var waiting_closed = new TaskCompletionSource();
+        waiting.Disappearing += (s, e) => waiting_closed.TrySetResult();
         await Navigation.PushAsync(waiting);
+        await waiting_closed.Task;
         if (!await waiting.ResultTask)
             return;
 

@@ -35,6 +35,7 @@ sealed partial class Phone
     async Task Act(string command, string rest)
     {
         var page = CurrentPage();
+        Realize(page);
         var views = Visible(page).ToList();
         switch (command)
         {

@@ -67,3 +67,18 @@ sealed class PhoneWebViewHandler : PhoneViewHandler
         }
     }
 }
+
+/// <summary>
+/// Android's named font sizes, in device-independent units.
+/// </summary>
+sealed class PhoneFontNamedSizeService : Microsoft.Maui.Controls.Internals.IFontNamedSizeService
+{
+    public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => size switch
+    {
+        NamedSize.Micro => 10,
+        NamedSize.Small => 14,
+        NamedSize.Large => 22,
+        NamedSize.Title => 24,
+        _ => 16
+    };
+}

@@ -25,6 +25,7 @@ sealed partial class Phone
 
     public Task Start()
     {
+        DependencyService.Register<Microsoft.Maui.Controls.Internals.IFontNamedSizeService, PhoneFontNamedSizeService>();
         var app = MauiProgram.CreateMauiApp();
         var services = new ServiceCollection()
             .AddKeyedSingleton<Func<Page, AlertArguments, Task<bool>>>("Microsoft.Maui.Controls.DisplayAlert",
@@ -83,7 +84,23 @@ sealed partial class Phone
     {
         var page = CurrentPage(root);
         AttachHandlers(page);
+        page.Measure(WIDTH, HEIGHT);
         page.Arrange(new Rect(0, 0, WIDTH, HEIGHT));
+        ArrangeChildren(page);
+    }
+
+    /// <summary>
+    /// What a layout's platform view does on a device: measures and arranges its children.
+    /// </summary>
+    static void ArrangeChildren(Element element)
+    {
+        if (element is ICrossPlatformLayout layout && element is VisualElement visual && visual.Width > 0)
+        {
+            layout.CrossPlatformMeasure(visual.Width, visual.Height);
+            layout.CrossPlatformArrange(new Rect(0, 0, visual.Width, visual.Height));
+        }
+        foreach (var child in ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>())
+            ArrangeChildren(child);
     }
 
     Page CurrentPage(Page root = null)
