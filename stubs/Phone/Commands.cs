@@ -87,7 +87,7 @@ sealed partial class Phone
 
     async Task Tap(Page page, List<View> views, string text)
     {
-        if (page.Parent is Shell shell && shell.FlyoutIsPresented)
+        if (_window.Page is Shell shell && shell.FlyoutIsPresented)
         {
             var item = shell.Items.FirstOrDefault(i => i.Title == text);
             shell.FlyoutIsPresented = false;
@@ -188,7 +188,7 @@ sealed partial class Phone
     {
         var page = CurrentPage();
         var lines = new List<string> { $"== {page.GetType().Name} \"{page.Title}\"" };
-        if (page.Parent is Shell shell && shell.FlyoutIsPresented)
+        if (_window.Page is Shell shell && shell.FlyoutIsPresented)
             lines.Add("  flyout " + string.Join(", ", shell.Items.Select(i => i.Title)));
         foreach (var view in Visible(page))
         {

@@ -58,6 +58,7 @@ static class Program
                 continue;
             if (command == "quit")
                 break;
+            Console.WriteLine("> " + command);
             try
             {
                 await phone.Run(command);

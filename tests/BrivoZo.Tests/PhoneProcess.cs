@@ -115,7 +115,7 @@ public sealed class PhoneProcess : IDisposable
         int from;
         lock (_lines) from = _lines.Count;
         Send("show");
-        int last = Find(from, "== end", 30);
+        int last = Find(Find(from, "> show", 30), "== end", 30);
         lock (_lines)
         {
             int first = _lines.FindLastIndex(last, l => l.StartsWith("== ") && l != "== end");
