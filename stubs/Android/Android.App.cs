@@ -7,8 +7,8 @@ namespace Android.App
 {
     public enum Result { Canceled = 0, Ok = -1 }
     public enum StartCommandResult { NotSticky = 2, Sticky = 1 }
-    [Flags] public enum StartCommandFlags { Redelivery = 1, Retry = 2 }
-    public enum NotificationImportance { Default = 3, High = 4 }
+    [Flags] public enum StartCommandFlags { }
+    public enum NotificationImportance { High = 4 }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class ServiceAttribute : Attribute

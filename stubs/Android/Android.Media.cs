@@ -33,10 +33,10 @@ namespace Android.Media
 {
     public class ImageReader
     {
-        private int _width, _height;
+        private int _width;
 
         public static ImageReader NewInstance(int width, int height, Graphics.ImageFormatType format, int maxImages) =>
-            new ImageReader { _width = width, _height = height };
+            new ImageReader { _width = width };
 
         public Views.Surface Surface { get; } = new();
 
@@ -48,7 +48,7 @@ namespace Android.Media
             var display = Surface.Display;
             if (display == null || display.Released)
                 return null;
-            return new Image(_width, _height, display.ReadPixels());
+            return new Image(_width, display.ReadPixels());
         }
 
         public void Close() { Surface.Display = null; }
@@ -67,15 +67,10 @@ namespace Android.Media
 
         private readonly Plane[] _planes;
 
-        internal Image(int width, int height, byte[] rgba)
+        internal Image(int width, byte[] rgba)
         {
-            Width = width;
-            Height = height;
             _planes = new[] { new Plane(new Java.Nio.ByteBuffer(rgba), width * 4) };
         }
-
-        public int Width { get; }
-        public int Height { get; }
 
         public Plane[] GetPlanes() => _planes;
 
@@ -88,7 +83,7 @@ namespace Android.Media
 namespace Android.Graphics
 {
     public enum Format { Rgba8888 = 1 }
-    public enum ImageFormatType { Unknown = 0 }
+    public enum ImageFormatType { }
 
     public class Path
     {
@@ -101,7 +96,7 @@ namespace Android.Graphics
     public class Bitmap
     {
         public enum Config { Argb8888 }
-        public enum CompressFormat { Jpeg, Png }
+        public enum CompressFormat { Jpeg }
 
         private readonly int _width, _height;
         private byte[] _rgba;
@@ -125,11 +120,7 @@ namespace Android.Graphics
 
         public bool Compress(CompressFormat format, int quality, Stream stream)
         {
-            var writer = new ImageWriter();
-            if (format == CompressFormat.Jpeg)
-                writer.WriteJpg(_rgba, _width, _height, ColorComponents.RedGreenBlueAlpha, stream, quality);
-            else
-                writer.WritePng(_rgba, _width, _height, ColorComponents.RedGreenBlueAlpha, stream);
+            new ImageWriter().WriteJpg(_rgba, _width, _height, ColorComponents.RedGreenBlueAlpha, stream, quality);
             return true;
         }
     }

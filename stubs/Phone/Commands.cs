@@ -17,7 +17,7 @@ sealed partial class Phone
         {
             case "show": break;
             case "wait": await Task.Delay(TimeSpan.FromSeconds(double.Parse(rest, System.Globalization.CultureInfo.InvariantCulture))); break;
-            case "yes": case "no": await AnswerLater(words[0]); break;
+            case "yes": case "no": case "ok": await AnswerLater(words[0]); break;
             case "accessibility": await _ui.Invoke(() => { Android.StandIn.Device.SetAccessibilityService(_tapService, rest == "on"); return Task.CompletedTask; }); break;
             default: await _ui.Invoke(() => Act(words[0], rest)); break;
         }

@@ -100,11 +100,11 @@ public class SharingRulesTests : IClassFixture<ServiceHost>
     public async Task TapWithoutTheAccessibilityServiceRemindsAtMostOnceAMinute()
     {
         using var sharer = new PhoneProcess("Reminder", _host.Url);
-        var started = DateTime.Now;
         string sharerId = StartRegistered(sharer);
+        var pageShown = DateTime.Now;
         using var viewer = await Share(sharer, InProcess.OtherId("505050505050505"), sharerId);
 
-        await Task.Delay(started.AddSeconds(62) - DateTime.Now);
+        await Task.Delay(pageShown.AddSeconds(62) - DateTime.Now);
         await viewer.SendMouseEvent(sharerId, LorbeniaEvents.MouseClick_Left, 0.5, 0.5);
         sharer.WaitFor("[alert] BrivoZo: Your supported wants to Tap on your screen", 10);
         sharer.Send("yes");
