@@ -125,16 +125,16 @@ namespace BrivoZo
         {
            
 
-            // Runs on a timer thread, and the UI work below is queued, so several increments can
-            // happen before a queued block reads currentStep.
-            currentStep++;
+            // Runs on a timer thread, and the UI work below is queued, so each tick takes its own
+            // step atomically and the queued block reads only that value.
+            int step = Interlocked.Increment(ref currentStep);
 
             // BeginInvokeOnMainThread برای UI-safely
             MainThread.BeginInvokeOnMainThread(() =>
             {
                 // After the last step the label is removed, the full ID is written into the box
                 // and the list is enabled again.
-                if (currentStep > stepCount)
+                if (step > stepCount)
                 {
                     animationTimer?.Stop();
                     animationTimer?.Dispose();
@@ -152,7 +152,7 @@ namespace BrivoZo
                 }
 
                 // t از 0 تا 1
-                double t = currentStep / (double)stepCount;
+                double t = step / (double)stepCount;
 
                 // ارتفاع پارابولا
                 double gravity = 10;
@@ -161,7 +161,7 @@ namespace BrivoZo
                 double arcHeight = (selectedIndex+5) * gravity * t * Math.Pow(1 - t, 2.0 / 3.0);
 
                 // --- محاسبه مکان‌های X و Y ---
-                double fraction = currentStep / (double)stepCount;
+                double fraction = step / (double)stepCount;
                 // The extra 20 and 5 shift the landing point slightly right and down of the box's
                 // corner.
                 var x = startPoint.X + (endPoint.X - startPoint.X+20) * fraction;

@@ -1,6 +1,7 @@
 using Microsoft.Maui.Controls;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using static Microsoft.Maui.ApplicationModel.Permissions;
@@ -48,8 +49,8 @@ public partial class ConnectPage : ContentPage
 //ManyEvents_Item_Text =
 //qsEventID=102&qsMsX=382.5&qsMsY=857.5&qsMsDelta=0
                             int the_event = Convert.ToInt32(GetValueFrom_QueryStringLike_Strings(ManyEvents_Item_Text, "qsEventID"));
-                            double x_pos = Convert.ToDouble(GetValueFrom_QueryStringLike_Strings(ManyEvents_Item_Text, "qsMsX"));
-                            double y_pos = Convert.ToDouble(GetValueFrom_QueryStringLike_Strings(ManyEvents_Item_Text, "qsMsY"));
+                            double x_pos = Convert.ToDouble(GetValueFrom_QueryStringLike_Strings(ManyEvents_Item_Text, "qsMsX"), CultureInfo.InvariantCulture);
+                            double y_pos = Convert.ToDouble(GetValueFrom_QueryStringLike_Strings(ManyEvents_Item_Text, "qsMsY"), CultureInfo.InvariantCulture);
                             int delta = Convert.ToInt32(GetValueFrom_QueryStringLike_Strings(ManyEvents_Item_Text, "qsMsDelta"));
                             if (the_event != VALUE_NOT_FOUND
                                 && (int)x_pos != VALUE_NOT_FOUND
@@ -129,7 +130,7 @@ public partial class ConnectPage : ContentPage
     }
     public static string FormatTheEvent_Mouse(int the_event,double x_pos,double y_pos, int delta)
     {
-        return the_event.ToString() + "|" + x_pos.ToString() + "|" + y_pos.ToString() + "|" + delta.ToString();
+        return the_event.ToString() + "|" + x_pos.ToString(CultureInfo.InvariantCulture) + "|" + y_pos.ToString(CultureInfo.InvariantCulture) + "|" + delta.ToString();
     }
     public static string FormatTheEvent_Keyboard(int the_event, int KeyCode)
     {
@@ -148,21 +149,27 @@ public partial class ConnectPage : ContentPage
             return;
         }
         SharingScreenAsync_HasStarted = true;
-        times_SharingScreen++;
-        var screenshot = await CaptureScreenHelper.CaptureNow(this.CapturingIsFromSecondaryMonitor);
-        if (screenshot != null)
+        try
         {
-            lblExtraInfo.Text = times_SharingScreen.ToString() + ") sent = " + ConvertSizeToText(screenshot.Length);
-            await this.web_service_client.SendScreen(AppShell.HD_ID, screenshot);
-            lblExtraInfo.Text += "√";
+            times_SharingScreen++;
+            var screenshot = await CaptureScreenHelper.CaptureNow(this.CapturingIsFromSecondaryMonitor);
+            if (screenshot != null)
+            {
+                lblExtraInfo.Text = times_SharingScreen.ToString() + ") sent = " + ConvertSizeToText(screenshot.Length);
+                await this.web_service_client.SendScreen(AppShell.HD_ID, screenshot);
+                lblExtraInfo.Text += "√";
+            }
+            else
+            {
+                lblExtraInfo.Text = times_SharingScreen.ToString() + ") sent = null";
+            }
         }
-        else
+        finally
         {
-            lblExtraInfo.Text = times_SharingScreen.ToString() + ") sent = null";
+            // The flag is cleared once the capture and send end, even by an exception, so the
+            // next call can capture again.
+            SharingScreenAsync_HasStarted = false;
         }
-
-        // The flag is cleared only after the send finishes, so the next call can capture again.
-        SharingScreenAsync_HasStarted = false;
     }
     private string ConvertSizeToText(double size)
     {

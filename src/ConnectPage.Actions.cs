@@ -1,3 +1,4 @@
+using System.Globalization;
 using BrivoZo.Platforms.Android;
 using static BrivoZo.BrivoZoWebServiceClient;
 
@@ -231,7 +232,7 @@ public partial class ConnectPage
             var parts = command.Split('|');
             int the_event = Convert.ToInt32(parts[0]);
             if (parts.Length == 4 && the_event == EVENT_MOUSE_LEFT_UP)
-                await TapOnThisDevice(Convert.ToSingle(parts[1]), Convert.ToSingle(parts[2]));
+                await TapOnThisDevice(Convert.ToSingle(parts[1], CultureInfo.InvariantCulture), Convert.ToSingle(parts[2], CultureInfo.InvariantCulture));
             else if (parts.Length == 2 && the_event == EVENT_KEY_DOWN)
                 KeysHandler.HandleKeyDown(Convert.ToInt32(parts[1]), ref KeyIsDown_Crtl, ref KeyIsDown_Alt, ref KeyIsDown_Shift);
             else if (parts.Length == 2 && the_event == EVENT_KEY_UP)

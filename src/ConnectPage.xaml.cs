@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Diagnostics;
+using System.Globalization;
 using System.Text;
 using System.Linq;
 using System.Net.NetworkInformation;
@@ -536,9 +537,10 @@ public partial class ConnectPage : ContentPage
                 else
                 {
                     // The three response checks use Contains and are not exclusive, so the last
-                    // one that matches decides the label. The green light is set afterwards even
-                    // for "Not Registered" and "Expired".
+                    // one that matches decides the label. The green light is set first, so
+                    // "Not Registered" and "Expired" turn it red.
                     BrivoZoIDIsExpired = false;
+                    ImgServiceStatus.Source = _greenLight;
 
                     if (sResult.Contains("BRIVOZO_ID_NOT_REGISTERED"))
                     {
@@ -600,11 +602,11 @@ public partial class ConnectPage : ContentPage
                             {
                                 try
                                 {
-                                    AppShell.MinimumAppVersion = Convert.ToDouble(minimal_version);
+                                    AppShell.MinimumAppVersion = Convert.ToDouble(minimal_version, CultureInfo.InvariantCulture);
 
                                     if (AppShell.MinimumAppVersion > 0)
                                     {
-                                        if (Convert.ToDouble(AppShell.AppVersion) < AppShell.MinimumAppVersion)
+                                        if (Convert.ToDouble(AppShell.AppVersion, CultureInfo.InvariantCulture) < AppShell.MinimumAppVersion)
                                         {
                                             AppShell.AppMustBeUpgraded = true;
 
@@ -656,7 +658,6 @@ public partial class ConnectPage : ContentPage
                             sResult = payload_with_memo;
                         }
                     }
-                    ImgServiceStatus.Source = _greenLight;
                 }
             }
         }
@@ -689,6 +690,9 @@ public partial class ConnectPage : ContentPage
 
                 if (request.Type != RequestType.None)
                 {
+                    // The time spent on the prompt and the consent is the user's, not the
+                    // connection's.
+                    stp.Stop();
                     // The key joins the type and the ID, so accepting screen sharing from an ID
                     // does not also accept file transfer from the same ID.
                     string sf_RequesterID = request.Type.ToString() + request.RequesterID;
@@ -749,6 +753,7 @@ public partial class ConnectPage : ContentPage
         }
         catch (Exception ex)
         {
+            AppShell.AddToSystemLogs(ex.Message);
             has_error = true;
         }
 
@@ -770,7 +775,7 @@ public partial class ConnectPage : ContentPage
             AppShell.AddToSystemLogs(speed_text);
 
             // Elapsed time maps to speed levels 5..0 at the bounds 300, 600, 800, 2000 and 5000
-            // ms. It includes the 2 s delay and any time spent waiting for a user prompt.
+            // ms. It counts the server calls up to a request, not the 2 s delay or a user prompt.
             if (millisecs < 300)
             {
                 con_speed = 5;

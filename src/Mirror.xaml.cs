@@ -36,14 +36,15 @@ public partial class Mirror : ContentPage
         RemoteID = _remote_id;
         KeyboardView.SetRemoteID(RemoteID);
         NavigationPage.SetHasNavigationBar(this, false);
-
-        // The size is tracked so pan boundaries can use the real rendered WebView size.
-        MirrorWebView.SizeChanged += OnWebViewSizeChanged;
     }
 
     protected override void OnAppearing()
     {
         base.OnAppearing();
+
+        // The size is tracked so pan boundaries can use the real rendered WebView size. It is
+        // attached on each appearance, since OnDisappearing removes it.
+        MirrorWebView.SizeChanged += OnWebViewSizeChanged;
         StartPeriodicUpdates();
     }
 
@@ -75,6 +76,7 @@ public partial class Mirror : ContentPage
     /// </summary>
     private async void StartPeriodicUpdates()
     {
+        PeriodicUpdatesStopped = false;
         while (!PeriodicUpdatesStopped)
         {
             if (!_isUpdating)
@@ -277,6 +279,7 @@ public partial class Mirror : ContentPage
                 break;
 
             case GestureStatus.Completed:
+            case GestureStatus.Canceled:
                 _lastX = _xOffset;
                 _lastY = _yOffset;
                 isPanning = false;
@@ -306,13 +309,15 @@ public partial class Mirror : ContentPage
                 // Only update if scale actually changed significantly
                 if (Math.Abs(newScale - _currentScale) > 0.01)
                 {
+                    double previousScale = _currentScale;
                     _currentScale = newScale;
-                    AdjustPanForScale();
+                    AdjustPanForScale(previousScale);
                     ApplyTransformation();
                 }
                 break;
 
             case GestureStatus.Completed:
+            case GestureStatus.Canceled:
                 _startScale = _currentScale;
                 isPinching = false;
                 break;
@@ -339,10 +344,10 @@ public partial class Mirror : ContentPage
         y = Math.Max(minY, Math.Min(maxY, y));
     }
 
-    private void AdjustPanForScale()
+    private void AdjustPanForScale(double previousScale)
     {
-        // Adjust pan position when scaling changes
-        double scaleRatio = _currentScale / _startScale;
+        // Adjust pan position by the change since the last update, not since the gesture began
+        double scaleRatio = _currentScale / previousScale;
 
         _xOffset *= scaleRatio;
         _yOffset *= scaleRatio;

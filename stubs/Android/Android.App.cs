@@ -66,8 +66,13 @@ namespace Android.App
 
         public virtual bool OnUnbind(Content.Intent intent) => false;
 
+        /// <summary>
+        /// As on a phone, a notification without a small icon is refused and the app crashes.
+        /// </summary>
         public void StartForeground(int id, Notification notification)
         {
+            if (notification.SmallIcon == 0)
+                throw new InvalidOperationException("Bad notification for startForeground: no valid small icon");
             Device.Report("notification: " + notification.Title + " - " + notification.Text);
         }
     }
@@ -76,6 +81,7 @@ namespace Android.App
     {
         public string Title { get; internal set; }
         public string Text { get; internal set; }
+        public int SmallIcon { get; internal set; }
     }
 
     public class NotificationChannel
@@ -86,6 +92,20 @@ namespace Android.App
     public class NotificationManager
     {
         public void CreateNotificationChannel(NotificationChannel channel) { }
+    }
+}
+
+namespace Android
+{
+    /// <summary>
+    /// The system's own resources.
+    /// </summary>
+    public static class Resource
+    {
+        public static class Drawable
+        {
+            public const int IcMenuCamera = 1;
+        }
     }
 }
 

@@ -162,6 +162,7 @@ namespace AndroidX.Core.App
             public Builder SetContentTitle(string title) { _notification.Title = title; return this; }
             public Builder SetContentText(string text) { _notification.Text = text; return this; }
             public Builder SetOngoing(bool ongoing) => this;
+            public Builder SetSmallIcon(int icon) { _notification.SmallIcon = icon; return this; }
             public Android.App.Notification Build() => _notification;
         }
     }

@@ -21,7 +21,7 @@ public class HeartbeatTests : IClassFixture<ServiceHost>
         using var phone = new PhoneProcess("Beat", _host.Url);
         phone.StartAndReadId();
         string screen = phone.WaitForScreen("text Not Registered", 20);
-        Assert.Contains("image red_green_lights_green.png\n  text Service", screen);
+        Assert.Contains("image red_green_lights_red.png\n  text Service", screen);
         Assert.Matches(@"image connection_speed_\d\.png", screen);
     }
 
@@ -55,12 +55,15 @@ public class HeartbeatTests : IClassFixture<ServiceHost>
         phone.WaitForScreen("text Error contacting server: SOAP Call Failed:");
     }
 
+    /// <summary>
+    /// The phone writes decimals with a comma; its version 1.0 is still below 2.
+    /// </summary>
     [Fact]
     public async Task NewerMinimalVersionAsksToUpgrade()
     {
         string root = "http://127.0.0.1:" + ServiceHost.FreePort();
-        await using var service = await Service.StartAsync("--urls", root, "--MinimalVersion=2.5");
-        using var phone = new PhoneProcess("Old", root + Service.PATH);
+        await using var service = await Service.StartAsync("--urls", root, "--MinimalVersion=2");
+        using var phone = new PhoneProcess("Old", root + Service.PATH, locale: "de_DE.UTF-8");
         service.Register(phone.StartAndReadId(), DateTime.Today.AddDays(5));
 
         Assert.DoesNotContain("button File Transfer", phone.WaitForScreen("button Please Upgrade!", 20));

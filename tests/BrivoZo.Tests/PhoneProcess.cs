@@ -51,11 +51,14 @@ public sealed class PhoneProcess : IDisposable
     public string Data { get; }
     public string Name { get; }
 
-    public PhoneProcess(string name, string serviceUrl, string data = null, params string[] options)
+    /// <param name="locale">The phone's language and region, e.g. de_DE.UTF-8; else the machine's.</param>
+    public PhoneProcess(string name, string serviceUrl, string data = null, string locale = null, params string[] options)
     {
         Name = name;
         Data = data ?? Directory.CreateTempSubdirectory("brivozo-" + name).FullName;
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+        if (locale != null)
+            start.Environment["LC_ALL"] = locale;
         foreach (var arg in new[] { PhoneDll, "--name", name, "--data", Data, "--pref", "ServiceUrl=" + serviceUrl }.Concat(options))
             start.ArgumentList.Add(arg);
         _process = Process.Start(start);

@@ -12,7 +12,7 @@ public class SettingsTests : IClassFixture<ServiceHost>
     [Fact]
     public void InternetLightFollowsTheEndpointChosenInSettings()
     {
-        using var phone = new PhoneProcess("Net", _host.Url, null, "--pref", "ConnectivityOption=" + _host.Url);
+        using var phone = new PhoneProcess("Net", _host.Url, null, null, "--pref", "ConnectivityOption=" + _host.Url);
         phone.StartAndReadId();
         phone.WaitForScreen("image red_green_lights_green.png\n  text Internet", 15);
 

@@ -56,7 +56,7 @@ public class SharingTests : IClassFixture<ServiceHost>
     [Fact]
     public void ViewerSeesTheSharersScreen()
     {
-        using var sharer = new PhoneProcess("Sharer7", _host.Url, null, "--screen", ScreenPicture());
+        using var sharer = new PhoneProcess("Sharer7", _host.Url, null, null, "--screen", ScreenPicture());
         using var viewer = new PhoneProcess("Viewer7", _host.Url);
         Share(sharer, viewer);
         sharer.WaitFor("[device] notification: Screen Sharing Active");
@@ -70,16 +70,21 @@ public class SharingTests : IClassFixture<ServiceHost>
         Assert.True(Pixel(360, 1200)[2] > 200 && Pixel(360, 1200)[0] < 60);
     }
 
+    /// <summary>
+    /// The sharer writes decimals with a comma; the events' fractional places still land.
+    /// </summary>
     [Fact]
     public void ViewersTapAndEscapeKeyWorkTheSharersPhone()
     {
-        using var sharer = new PhoneProcess("Sharer8", _host.Url);
+        using var sharer = new PhoneProcess("Sharer8", _host.Url, locale: "de_DE.UTF-8");
         using var viewer = new PhoneProcess("Viewer8", _host.Url);
         Share(sharer, viewer);
         sharer.Send("accessibility on");
 
         viewer.Send("tap-at 180 200");
         sharer.WaitFor("[device] tap at 360,400", 10);
+        viewer.Send("tap-at 181 201");
+        sharer.WaitFor("[device] tap at 362,402", 10);
         viewer.Send("tap Esc");
         sharer.WaitFor("[device] global action Back", 10);
     }

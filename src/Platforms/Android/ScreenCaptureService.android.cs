@@ -43,6 +43,7 @@ namespace BrivoZo.Platforms.Android
             var notification = new NotificationCompat.Builder(this, channelId)
                 .SetContentTitle("Screen Sharing Active")
                 .SetContentText("Your screen is being shared")
+                .SetSmallIcon(global::Android.Resource.Drawable.IcMenuCamera)
                 .SetOngoing(true)
                 .Build();
 
@@ -54,8 +55,7 @@ namespace BrivoZo.Platforms.Android
 
         public override StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId)
         {
-            // A sticky restart delivers a null intent. In that case consent data is absent and
-            // capture is not re-initialised.
+            // Without an intent there is no consent data, so capture is not set up.
             if (intent != null)
             {
                 // resultCode and data are the user's consent result, passed in by the starter.
@@ -77,9 +77,9 @@ namespace BrivoZo.Platforms.Android
                 // up.
                 ConsentNotifier.RaiseConsentGranted();
             }
-            // Sticky asks the system to recreate the service after it is killed, with a null
-            // intent, as handled above.
-            return StartCommandResult.Sticky;
+            // Not sticky: a service recreated after it is killed would enter the media projection
+            // foreground in OnCreate without a fresh consent.
+            return StartCommandResult.NotSticky;
         }
 
 
