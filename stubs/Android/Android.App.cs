@@ -6,7 +6,7 @@ using Android.StandIn;
 namespace Android.App
 {
     public enum Result { Canceled = 0, Ok = -1 }
-    public enum StartCommandResult { NotSticky = 2, Sticky = 1 }
+    public enum StartCommandResult { NotSticky = 2 }
     [Flags] public enum StartCommandFlags { }
     public enum NotificationImportance { High = 4 }
 
