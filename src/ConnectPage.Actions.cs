@@ -234,9 +234,9 @@ public partial class ConnectPage
             if (parts.Length == 4 && the_event == EVENT_MOUSE_LEFT_UP)
                 await TapOnThisDevice(Convert.ToSingle(parts[1], CultureInfo.InvariantCulture), Convert.ToSingle(parts[2], CultureInfo.InvariantCulture));
             else if (parts.Length == 2 && the_event == EVENT_KEY_DOWN)
-                KeysHandler.HandleKeyDown(Convert.ToInt32(parts[1]), ref KeyIsDown_Crtl, ref KeyIsDown_Alt, ref KeyIsDown_Shift);
+                KeysHandler.HandleKeyDown(Convert.ToInt32(parts[1]), ref KeyIsDown_Ctrl, ref KeyIsDown_Alt, ref KeyIsDown_Shift);
             else if (parts.Length == 2 && the_event == EVENT_KEY_UP)
-                KeysHandler.HandleKeyUp(Convert.ToInt32(parts[1]), ref KeyIsDown_Crtl, ref KeyIsDown_Alt, ref KeyIsDown_Shift);
+                KeysHandler.HandleKeyUp(Convert.ToInt32(parts[1]), ref KeyIsDown_Ctrl, ref KeyIsDown_Alt, ref KeyIsDown_Shift);
         }
     }
 
@@ -250,7 +250,7 @@ public partial class ConnectPage
         }
 
         // The navigation bar's left, middle and right thirds are Back, Home and Recents.
-        if (ScreenHelper.InOnNavBar(yPercent))
+        if (ScreenHelper.IsOnNavBar(yPercent))
             service.PerformGlobalAction(xPercent < 100f / 3 ? Android.AccessibilityServices.GlobalAction.Back
                 : xPercent < 200f / 3 ? Android.AccessibilityServices.GlobalAction.Home
                 : Android.AccessibilityServices.GlobalAction.Recents);

@@ -47,7 +47,7 @@ public partial class ConnectPage : ContentPage
 
     private bool CapturingIsFromSecondaryMonitor = false;
 
-    private bool KeyIsDown_Crtl = false;
+    private bool KeyIsDown_Ctrl = false;
     private bool KeyIsDown_Alt = false;
     private bool KeyIsDown_Shift = false;
 

@@ -18,8 +18,8 @@ public partial class KeyboardView : ContentView
         UpdateKeyLabels();
     }
 
-    public void SetRemoteID(string remote_d) {
-        RemoteID = remote_d;
+    public void SetRemoteID(string remote_id) {
+        RemoteID = remote_id;
     }
 
     // --- Modifier key states ---

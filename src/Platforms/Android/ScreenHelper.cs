@@ -71,7 +71,7 @@ namespace BrivoZo.Platforms.Android
             float y = (yPercent * ScreenHeight) / 100f;
             return new Point(x, y);
         }
-        public static bool InOnNavBar(float yPercent)
+        public static bool IsOnNavBar(float yPercent)
         {
             // Example: a 126 px bar on a 2400 px screen gives 5.25%, so yPercent of 94.75 or more
             // counts as on the bar. This assumes the bar sits at the bottom, and a zero
