@@ -225,9 +225,9 @@ namespace BrivoZo
                 var qsEncID = BrivoZo_Utils.GetEncoded_BrivoZoID(RequesterID, out qsChkSum);
                 var qsCheckSum = qsChkSum.ToString();
 
-                var qsEncRemID = 0;
-                var EncRemID = BrivoZo_Utils.GetEncoded_BrivoZoID(AppShell.HD_ID, out qsEncRemID);
-                var EncRemIDChkSum = qsEncRemID.ToString();
+                var qsChkSum_Remote_ID = 0;
+                var EncRemID = BrivoZo_Utils.GetEncoded_BrivoZoID(AppShell.HD_ID, out qsChkSum_Remote_ID);
+                var EncRemIDChkSum = qsChkSum_Remote_ID.ToString();
 
                 results = await SendCommandAsync("COMM_ACCEPT_CONN", qsEncID, qsCheckSum, EncRemID, EncRemIDChkSum).ConfigureAwait(false);
             }
@@ -504,12 +504,12 @@ namespace BrivoZo
             string answer = "";
             try
             {
-                var e = BrivoZo_Utils.LorbeniaEvents.MirrorWindowClosed;
-                var p = AppShell.HD_ID;
-                var i = BrivoZo_Utils.GetGeneralEventCheckSum(RemoteID, (int)e, p);
+                var the_event = BrivoZo_Utils.LorbeniaEvents.MirrorWindowClosed;
+                var parameters = AppShell.HD_ID;
+                var checksum = BrivoZo_Utils.GetGeneralEventCheckSum(RemoteID, (int)the_event, parameters);
                 // Sends this device's HD_ID as the event parameter, and the checksum is calculated
                 // over that same value.
-                answer = await SendEvent_WithParamsAsync((int)e, RemoteID, i, p);
+                answer = await SendEvent_WithParamsAsync((int)the_event, RemoteID, checksum, parameters);
             }
             catch (Exception ex)
             {

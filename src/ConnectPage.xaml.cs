@@ -695,10 +695,10 @@ public partial class ConnectPage : ContentPage
                     stp.Stop();
                     // The key joins the type and the ID, so accepting screen sharing from an ID
                     // does not also accept file transfer from the same ID.
-                    string sf_RequesterID = request.Type.ToString() + request.RequesterID;
+                    string request_key = request.Type.ToString() + request.RequesterID;
 
                     bool answered_yes = false;
-                    if (arRequesterIDs.Contains(sf_RequesterID))
+                    if (arRequesterIDs.Contains(request_key))
                     {
                         answered_yes = true;
                     }
@@ -721,8 +721,8 @@ public partial class ConnectPage : ContentPage
                         if(await StartSharingScreenLoop())
                         {
                             await BrivoZoSettings.AddRecentIdAsync(request.RequesterID, "");
-                            if (!arRequesterIDs.Contains(sf_RequesterID))
-                                arRequesterIDs.Add(sf_RequesterID);
+                            if (!arRequesterIDs.Contains(request_key))
+                                arRequesterIDs.Add(request_key);
 
                             ShowOrHideControls(false, true);
 
