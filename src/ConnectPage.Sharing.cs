@@ -173,7 +173,7 @@ public partial class ConnectPage : ContentPage
     }
     private string ConvertSizeToText(double size)
     {
-        double oneKB = (1024);
+        double oneKB = 1024;
         double oneMB = oneKB * oneKB;
         double oneGB = oneMB * oneKB;
         double oneTB = oneGB * oneKB;
@@ -185,21 +185,21 @@ public partial class ConnectPage : ContentPage
         {
             // Kilobytes are rounded to whole numbers. For example, 1536 bytes is 1.5 KB, and
             // Math.Round's default to-even rounding gives "2KB".
-            return Math.Round((double)(size / oneKB), 0) + "KB";
+            return Math.Round(size / oneKB, 0) + "KB";
         }
-        else if (size < (double)oneGB)
+        else if (size < oneGB)
         {
             // For example, 3,145,728 bytes gives "3MB".
-            return Math.Round((double)(size / oneMB), 2) + "MB";
+            return Math.Round(size / oneMB, 2) + "MB";
         }
-        else if (size < (double)oneTB)
+        else if (size < oneTB)
         {
-            return Math.Round((double)(size / oneGB), 3) + "GB";
+            return Math.Round(size / oneGB, 3) + "GB";
         }
         else
         {
             // Sizes of 1 TB and above are shown as raw byte counts.
-            return size.ToString() ?? "";
+            return size.ToString();
         }
     }
     private void ShowOrHideControls(bool show, bool show_lblRecentIDs)

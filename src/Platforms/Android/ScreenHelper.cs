@@ -76,7 +76,7 @@ namespace BrivoZo.Platforms.Android
             // Example: a 126 px bar on a 2400 px screen gives 5.25%, so yPercent of 94.75 or more
             // counts as on the bar. This assumes the bar sits at the bottom, and a zero
             // ScreenHeight would divide by zero.
-            float positionNavBar = ((float)NavBarHeight / (float)ScreenHeight) * 100f;
+            float positionNavBar = (float)NavBarHeight / ScreenHeight * 100f;
             return (yPercent >= 100 - positionNavBar);
         }
 
