@@ -107,8 +107,7 @@ namespace BrivoZo
             double endY = bounds.Y-scroll_y;
 
 
-            var result = new Result(new Point(startX, startY), new Point(endX, endY));
-            return result;
+            return new Result(new Point(startX, startY), new Point(endX, endY));
         }
             
             
@@ -161,11 +160,10 @@ namespace BrivoZo
                 double arcHeight = (selectedIndex+5) * gravity * t * Math.Pow(1 - t, 2.0 / 3.0);
 
                 // --- محاسبه مکان‌های X و Y ---
-                double fraction = step / (double)stepCount;
                 // The extra 20 and 5 shift the landing point slightly right and down of the box's
                 // corner.
-                var x = startPoint.X + (endPoint.X - startPoint.X+20) * fraction;
-                var y = startPoint.Y + (endPoint.Y - startPoint.Y+5) * fraction - arcHeight ;
+                var x = startPoint.X + (endPoint.X - startPoint.X+20) * t;
+                var y = startPoint.Y + (endPoint.Y - startPoint.Y+5) * t - arcHeight ;
 
                 // اعمال به UI
                 if (flyingLabel != null)
@@ -174,7 +172,7 @@ namespace BrivoZo
                     flyingLabel.TranslationY = y;
 
                     // کاهش شفافیت به تدریج
-                    int toAlpha = (int)(255 - (255 - 30) * fraction);
+                    int toAlpha = (int)(255 - (255 - 30) * t);
                     toAlpha = Math.Max(10, toAlpha);
                     flyingLabel.Opacity = toAlpha / 255.0;
                 }

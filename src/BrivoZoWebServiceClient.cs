@@ -199,7 +199,6 @@ namespace BrivoZo
                             result = result.Substring(i);
                         }
                         result = result.Replace("FLTRANSFER_REQ_ID=", "");
-                        req.RequesterID = result;
                         req.RequesterID = result.Replace(" ", "");
                         // The same 16-character rule as for screen sharing applies. A shorter or
                         // longer remainder leaves Type as None but still fills RequesterID.
@@ -607,8 +606,7 @@ namespace BrivoZo
 
             try
             {
-                string parameters = "";
-                parameters = BrivoZo_Utils.GetURL_KeyboardEventSaving(RemoteID, isDown ? 1010 : 1011, UnicodeCodeChar);
+                string parameters = BrivoZo_Utils.GetURL_KeyboardEventSaving(RemoteID, isDown ? 1010 : 1011, UnicodeCodeChar);
                 if ((await SendStringToServer(RemoteID, parameters)).Contains("ERROR"))
                 {
                     ok = false;
@@ -627,12 +625,11 @@ namespace BrivoZo
 
             try
             {
-                string parameters = "";
                 string P1 = BrivoZo_Utils.GetURL_KeyboardEventSaving(RemoteID, 1010, UnicodeCodeChar);
                 string P2 = BrivoZo_Utils.GetURL_KeyboardEventSaving(RemoteID, 1011, UnicodeCodeChar);
                 // A key press is a down event (1010) followed by an up event (1011), sent together
                 // in one batch.
-                parameters = P1 + LINES_SEPARATOR_AT_WEB_SERVICE + P2;
+                string parameters = P1 + LINES_SEPARATOR_AT_WEB_SERVICE + P2;
 
                 if ((await SendStringToServer(RemoteID, parameters)).Contains("ERROR"))
                 {

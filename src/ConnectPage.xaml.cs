@@ -685,8 +685,7 @@ public partial class ConnectPage : ContentPage
             // never see a prompt.
             if (BrivoZoIDIsRegistered && !BrivoZoIDIsExpired)
             {
-                Request request = new Request();
-                request = await web_service_client.AnyRequests();
+                Request request = await web_service_client.AnyRequests();
 
                 if (request.Type != RequestType.None)
                 {
