@@ -29,7 +29,7 @@ public partial class ConnectPage : ContentPage
         {
             // Turn the three-character separator into one character so Split(char) can be used. A
             // '¶' already in the input would also split an item.
-            ManyEvents = ManyEvents.Replace("|||", '¶'.ToString());
+            ManyEvents = ManyEvents.Replace(LINES_SEPARATOR_AT_WEB_SERVICE, '¶'.ToString());
             string[] ManyEvents_Item = ManyEvents.Split('¶');
             if (ManyEvents_Item != null && ManyEvents_Item.Length > 0)
             {
@@ -92,7 +92,7 @@ public partial class ConnectPage : ContentPage
                         // Every accepted command is followed by "|||", so a non-empty result
                         // always ends with the separator. For example,
                         // "qsEventID=101&qsKeyCode=65" gives "101|65|||".
-                        whole_events = whole_events + command + "|||";
+                        whole_events = whole_events + command + EVENTS_SEPARATOR;
                     }
                 }
                 
