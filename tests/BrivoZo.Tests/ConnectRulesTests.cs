@@ -1,7 +1,7 @@
 namespace BrivoZo.Tests;
 
 /// <summary>
-/// The rules under job 5: which IDs Connect To refuses, and how waiting for acceptance ends.
+/// The rules of Connect To: which IDs it refuses, and how waiting for acceptance ends.
 /// </summary>
 public class ConnectRulesTests : IClassFixture<ServiceHost>
 {

@@ -5,7 +5,7 @@ using Service = ServiceStandIn::BrivoZo.Server.ServiceStandIn;
 namespace BrivoZo.Tests;
 
 /// <summary>
-/// Job 2 and its branches, and job 12.
+/// The heartbeat: each registration answer on the expiry label and the lights, and the upgrade.
 /// </summary>
 public class HeartbeatTests : IClassFixture<ServiceHost>
 {

@@ -4,7 +4,7 @@ using static BrivoZo.BrivoZoWebServiceClient;
 namespace BrivoZo.Tests;
 
 /// <summary>
-/// The rules under the jobs, run on the app's own classes in this process.
+/// Rules of the app's own classes, run in this process.
 /// </summary>
 [Collection("in-process")]
 public class InProcessTests

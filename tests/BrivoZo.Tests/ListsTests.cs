@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace BrivoZo.Tests;
 
 /// <summary>
-/// Job 4: the Recent and Trusted IDs lists.
+/// The Recent and Trusted IDs lists.
 /// </summary>
 public class ListsTests : IClassFixture<ServiceHost>
 {

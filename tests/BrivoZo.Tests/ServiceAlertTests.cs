@@ -1,7 +1,7 @@
 namespace BrivoZo.Tests;
 
 /// <summary>
-/// Job 10: the service state, last error and memo on request.
+/// The service state, last error and memo on request.
 /// </summary>
 public class ServiceAlertTests : IClassFixture<ServiceHost>
 {

@@ -1,7 +1,7 @@
 namespace BrivoZo.Tests;
 
 /// <summary>
-/// Jobs 3 and 9: the Internet light and the Settings page that chooses what it checks.
+/// The Internet light and the Settings page that chooses what it checks.
 /// </summary>
 public class SettingsTests : IClassFixture<ServiceHost>
 {

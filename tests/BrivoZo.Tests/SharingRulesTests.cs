@@ -5,8 +5,8 @@ using static BrivoZo.BrivoZo_Utils;
 namespace BrivoZo.Tests;
 
 /// <summary>
-/// The rules under jobs 7 and 8, on a registered sharer phone; this test plays the viewers
-/// through the app's own web service client.
+/// The rules of sharing the screen and of remote control, on a registered sharer phone; this
+/// test plays the viewers through the app's own web service client.
 /// </summary>
 [Collection("in-process")]
 public class SharingRulesTests : IClassFixture<ServiceHost>

@@ -4,7 +4,7 @@ using StbImageWriteSharp;
 namespace BrivoZo.Tests;
 
 /// <summary>
-/// Jobs 7 and 8: a registered phone shares its screen and replays the viewer's taps and keys.
+/// A registered phone shares its screen and replays the viewer's taps and keys.
 /// </summary>
 public class SharingTests : IClassFixture<ServiceHost>
 {

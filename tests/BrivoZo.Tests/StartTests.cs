@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 namespace BrivoZo.Tests;
 
 /// <summary>
-/// Jobs 1 and 11, and the device ID the Connect page shows.
+/// The start, the Remote ID box hiding the soft keyboard, and the device ID the Connect page shows.
 /// </summary>
 public class StartTests : IClassFixture<ServiceHost>
 {

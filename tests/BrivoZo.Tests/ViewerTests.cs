@@ -1,8 +1,8 @@
 namespace BrivoZo.Tests;
 
 /// <summary>
-/// Jobs 5 and 6 on a viewer phone; this test plays the remote device through the app's own web
-/// service client.
+/// Connect To and Mirror on a viewer phone; this test plays the remote device through the app's
+/// own web service client.
 /// </summary>
 [Collection("in-process")]
 public class ViewerTests : IClassFixture<ServiceHost>
